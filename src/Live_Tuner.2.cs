@@ -35,7 +35,7 @@ namespace QuavaRex
                 if ((logVis3.logs == null) || logs.Equals(logVis3.logs))
                     logVis3.log_filename = log_filename;
 
-                TextWriter tw = new StreamWriter(Log_Directory + "\\" + log_filename);
+                TextWriter tw = new StreamWriter(Path.Combine(Log_Directory, log_filename));
                 string Log_1_RAM_Address_String = Custom_Log_1_RAM_Address.ToString("x");
                 string Log_2_RAM_Address_String = Custom_Log_2_RAM_Address.ToString("x");
                 string Log_3_RAM_Address_String = Custom_Log_3_RAM_Address.ToString("x");
@@ -402,12 +402,12 @@ namespace QuavaRex
                                 }
                                 else if (((string)map["type"]).Equals("2D"))
                                 {
-                                    if (uint.Parse((string)map["x-axis-elements"]) > 1)
+                                    if (uint.Parse(map["x-axis-elements"].ToString()) > 1)
                                     {
                                         x = Axis_Lookup(X_Axis, logs[i].load);
                                         y = 0;
                                     }
-                                    else if (uint.Parse((string)map["y-axis-elements"]) > 1)
+                                    else if (uint.Parse(map["y-axis-elements"].ToString()) > 1)
                                     {
                                         y = Axis_Lookup(Y_Axis, logs[i].rpm);
                                         x = 0;

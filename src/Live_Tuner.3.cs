@@ -376,7 +376,7 @@ namespace QuavaRex
                     enable_op20_buttons = true; //enable op20 buttons
 
                     //Add To Title
-                    rom_filename = ((OpenFileDialog)sender).FileName.Substring(((OpenFileDialog)sender).FileName.ToString().LastIndexOf("\\") + 1);
+                    rom_filename = Path.GetFileName(((OpenFileDialog)sender).FileName);
                     this.Text = this.Text + " (" + rom_filename + ")";
 
                     if (MapSelector.Items.Count > 0)
@@ -413,7 +413,7 @@ namespace QuavaRex
             RegKey.SetValue("Last LOG", ((OpenFileDialog)sender).FileName);
             RegKey.Close();
 
-            log_filename = ((OpenFileDialog)sender).FileName.ToString().Remove(0, ((OpenFileDialog)sender).FileName.ToString().LastIndexOf(@"\") + 1);
+            log_filename = Path.GetFileName(((OpenFileDialog)sender).FileName);
 
 
             try

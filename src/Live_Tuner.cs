@@ -76,7 +76,7 @@ namespace QuavaRex
                 }
             }
 
-            rommetadata_directory = ecuflash_path + "\\rommetadata";
+            rommetadata_directory = Path.Combine(ecuflash_path, "rommetadata");
             DirectoryInfo rmdir = new DirectoryInfo(rommetadata_directory);
             if (!rmdir.Exists)
             {
@@ -93,9 +93,9 @@ namespace QuavaRex
                 catch (Exception) { }
                 REG_start_dir.Close();
             }
-            if (!rommetadata_directory.Contains(":"))
+            if (!Path.IsPathRooted(rommetadata_directory))
             {
-                rommetadata_directory = ecuflash_path + "\\" + rommetadata_directory;
+                rommetadata_directory = Path.Combine(ecuflash_path, rommetadata_directory);
             }
 
             rmdir = new DirectoryInfo(rommetadata_directory);
@@ -105,7 +105,7 @@ namespace QuavaRex
                 b_Open_ROM_File.Enabled = false;
             }
 
-            string colormapdirectory = ecuflash_path + "\\colormaps";
+            string colormapdirectory = Path.Combine(ecuflash_path, "colormaps");
             DirectoryInfo colormapdi = new DirectoryInfo(colormapdirectory);
             if (!colormapdi.Exists)
             {
@@ -122,9 +122,9 @@ namespace QuavaRex
                 catch (Exception) { }
                 REG_start_dir.Close();
             }
-            if (!colormapdirectory.Contains(":"))
+            if (!Path.IsPathRooted(colormapdirectory))
             {
-                colormapdirectory = ecuflash_path + "\\" + colormapdirectory;
+                colormapdirectory = Path.Combine(ecuflash_path, colormapdirectory);
             }
 
             colormapdi = new DirectoryInfo(colormapdirectory);
@@ -149,7 +149,7 @@ namespace QuavaRex
 
                 try
                 {
-                    System.IO.StreamReader ColorMapFile = new System.IO.StreamReader(colormapdirectory + "\\" + colormapfilename);
+                    System.IO.StreamReader ColorMapFile = new System.IO.StreamReader(Path.Combine(colormapdirectory, colormapfilename));
                     ColorMap_count = 0;
                     while (ColorMapFile.Peek() >= 0)
                     {
@@ -689,10 +689,10 @@ namespace QuavaRex
         {
             //Let's look @ the xml files in the metadatadirectory...if we find the xmlid we want, push it to the stack...load it up, then keep going for any preceding xmlids...
             XmlDocument xml = null;
-            DirectoryInfo metadatadirectory = new DirectoryInfo(rommetadata_directory + "\\mitsubishi\\evo\\");
+            DirectoryInfo metadatadirectory = new DirectoryInfo(Path.Combine(rommetadata_directory, "mitsubishi", "evo") + Path.DirectorySeparatorChar);
             if (!metadatadirectory.Exists)
             {
-                metadatadirectory = new DirectoryInfo(rommetadata_directory + "\\");
+                metadatadirectory = new DirectoryInfo(rommetadata_directory + Path.DirectorySeparatorChar);
             }
 
             FileInfo[] metadata_xmlFiles = metadatadirectory.GetFiles("*.xml");

@@ -113,7 +113,7 @@ namespace QuavaRex
                         this.dataGridView_X_Axis[j, 0] = new DataGridViewTextBoxCell();
                         this.dataGridView_X_Axis[j, 0].Style = style;
                         this.dataGridView_X_Axis[j, 0].ReadOnly = true;
-                        this.dataGridView_X_Axis[j, 0].Value = sprintf(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["format"].ToString(), new object[] { this.X_Axis[j] });
+                        this.dataGridView_X_Axis[j, 0].Value = sprintf(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["format"].ToString(), this.X_Axis[j]);
                         CellEntry n = new CellEntry();
                         n.min_value = Single.Parse(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["min"].ToString(), CultureInfo.InvariantCulture);
                         n.max_value = Single.Parse(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["max"].ToString(), CultureInfo.InvariantCulture);
@@ -181,7 +181,7 @@ namespace QuavaRex
                         this.dataGridView_Y_Axis[0, j] = new DataGridViewTextBoxCell();
                         this.dataGridView_Y_Axis[0, j].Style = style;
                         this.dataGridView_Y_Axis[0, j].ReadOnly = true;
-                        this.dataGridView_Y_Axis[0, j].Value = sprintf(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["format"].ToString(), new object[] { this.Y_Axis[j] });
+                        this.dataGridView_Y_Axis[0, j].Value = sprintf(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["format"].ToString(), this.Y_Axis[j]);
                         CellEntry n = new CellEntry();
                         n.min_value = Single.Parse(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["min"].ToString(), CultureInfo.InvariantCulture);
                         n.max_value = Single.Parse(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["max"].ToString(), CultureInfo.InvariantCulture);
@@ -274,7 +274,7 @@ namespace QuavaRex
                     this.dataGridView_X_Axis[j, 0] = new DataGridViewTextBoxCell();
                     this.dataGridView_X_Axis[j, 0].Style = style;
                     this.dataGridView_X_Axis[j, 0].ReadOnly = true;
-                    this.dataGridView_X_Axis[j, 0].Value = sprintf(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["format"].ToString(), new object[] { this.X_Axis[j] });
+                    this.dataGridView_X_Axis[j, 0].Value = sprintf(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["format"].ToString(), this.X_Axis[j]);
                     CellEntry n = new CellEntry();
                     n.min_value = Single.Parse(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["min"].ToString(), CultureInfo.InvariantCulture);
                     n.max_value = Single.Parse(((Hashtable)scalings[Current_Map["x-axis-scaling"].ToString()])["max"].ToString(), CultureInfo.InvariantCulture);
@@ -290,7 +290,7 @@ namespace QuavaRex
                     this.dataGridView_Y_Axis[0, j] = new DataGridViewTextBoxCell();
                     this.dataGridView_Y_Axis[0, j].Style = style;
                     this.dataGridView_Y_Axis[0, j].ReadOnly = true;
-                    this.dataGridView_Y_Axis[0, j].Value = sprintf(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["format"].ToString(), new object[] { this.Y_Axis[j] });
+                    this.dataGridView_Y_Axis[0, j].Value = sprintf(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["format"].ToString(), this.Y_Axis[j]);
                     CellEntry n = new CellEntry();
                     n.min_value = Single.Parse(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["min"].ToString(), CultureInfo.InvariantCulture);
                     n.max_value = Single.Parse(((Hashtable)scalings[Current_Map["y-axis-scaling"].ToString()])["max"].ToString(), CultureInfo.InvariantCulture);

@@ -24,7 +24,7 @@ namespace QuavaRex
                 Object val = key.GetValue("Last ROM");
                 if (val != null)
                 {
-                    int idx = val.ToString().LastIndexOf(@"\");
+                    int idx = val.ToString().LastIndexOf(Path.DirectorySeparatorChar);
                     if (idx != -1)
                     {
                         openROMFileDialog.InitialDirectory = val.ToString().Remove(idx);

@@ -561,8 +561,7 @@ namespace QuavaRex
             object location = key.GetValue("Last LOG");
             if (location != null)
             {
-                int slash = location.ToString().LastIndexOf("\\");
-                openLogFileDialog.InitialDirectory = location.ToString().Remove(slash);
+                openLogFileDialog.InitialDirectory = Path.GetDirectoryName(location.ToString());
             }
             key.Close();
 
