@@ -24,6 +24,7 @@ namespace QuavaRex.Tests
         public readonly Live_Tuner Form;
         public readonly List<string> Boxes = new List<string>(); // the texts of the message boxes shown
         private readonly Queue<Action<Form>> answers = new Queue<Action<Form>>();
+        private readonly HashSet<Form> answered = new HashSet<Form>();
         private readonly System.Windows.Forms.Timer answer_timer = new System.Windows.Forms.Timer { Interval = 30 };
 
         static Harness()
@@ -182,17 +183,28 @@ namespace QuavaRex.Tests
 
         private void Answer_Tick(object sender, EventArgs e)
         {
-            foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
+            // the last modal form opened is the one in front
+            foreach (Form f in Application.OpenForms.Cast<Form>().Reverse().ToList())
             {
-                if (f == Form || !f.Modal || !f.Visible || f.IsDisposed)
+                if (f == Form || !f.Modal || !f.Visible || f.IsDisposed || answered.Contains(f))
                     continue;
+                answered.Add(f);
                 FieldInfo text = f.GetType().GetField("msgbox_text", All);
                 if (text != null)
                     Boxes.Add((string)text.GetValue(f));
-                if (answers.Count > 0)
-                    answers.Dequeue()(f);
-                else
-                    f.DialogResult = DialogResult.No;
+                // answered from the message queue, so that this timer can answer a box that the answer opens
+                Action<Form> answer = answers.Count > 0 ? answers.Dequeue() : Reply(DialogResult.No);
+                Form.BeginInvoke((Action)(() =>
+                {
+                    try
+                    {
+                        answer(f);
+                    }
+                    finally
+                    {
+                        answered.Remove(f);
+                    }
+                }));
                 return;
             }
         }
