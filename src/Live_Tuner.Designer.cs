@@ -48,6 +48,7 @@ namespace QuavaRex
             this.b_Open_ROM_File.Location = new Point(8, 8);
             this.b_Open_ROM_File.Size = new Size(110, 24);
             this.b_Open_ROM_File.Text = "Open ROM File";
+            this.b_Open_ROM_File.UseMnemonic = false;
             this.b_Open_ROM_File.Click += new EventHandler(this.b_Open_ROM_File_Click);
             this.b_Connect.Location = new Point(124, 8);
             this.b_Connect.Size = new Size(140, 24);
@@ -106,6 +107,7 @@ namespace QuavaRex
                 grid.MultiSelect = false;
                 grid.ScrollBars = ScrollBars.None;
                 grid.BorderStyle = BorderStyle.None;
+                grid.BackgroundColor = SystemColors.Control;
             }
             this.dataGridView1.MultiSelect = true;
             this.dataGridView_X_Axis.Location = new Point(CellWidth, 0);

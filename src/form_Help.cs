@@ -64,7 +64,7 @@ namespace QuavaRex
             this.cb_Dont_Show_Help.CheckedChanged += new EventHandler(this.cb_Dont_Show_Help_CheckedChanged);
 
             this.Text = "Live Tuner Help";
-            this.ClientSize = new Size(520, 520);
+            this.ClientSize = new Size(580, 520);
             this.Controls.Add(this.tb_Keys);
             this.Controls.Add(this.cb_Dont_Show_Help);
         }

@@ -15,6 +15,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 #define STATUS_NOERROR           0x00
 #define ERR_DEVICE_NOT_CONNECTED 0x08
@@ -132,6 +133,7 @@ int PassThruWriteMsgs(unsigned int channel_id, unsigned char *msg, unsigned int 
     unsigned int address, length;
 
     *num_msgs = 1;
+    usleep(1000); /* about the time that a request and its answer take on the CAN bus */
     if (size < 9)
         return STATUS_NOERROR;
     address = (data[5] << 16) | (data[6] << 8) | data[7];

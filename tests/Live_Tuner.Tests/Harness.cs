@@ -30,6 +30,19 @@ namespace QuavaRex.Tests
         static Harness()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "live_tuner_tests_registry"));
+
+            // the user's own settings are put back when the tests end
+            RegistryKey key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\LiveTuna");
+            Dictionary<string, object> user_settings = key.GetValueNames().ToDictionary(name => name, name => key.GetValue(name));
+            key.Close();
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) =>
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(@"SOFTWARE\LiveTuna", false);
+                RegistryKey restored = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\LiveTuna");
+                foreach (KeyValuePair<string, object> setting in user_settings)
+                    restored.SetValue(setting.Key, setting.Value);
+                restored.Close();
+            };
         }
 
         public Harness(Action<RegistryKey> settings = null, string ecuflash = null, byte[] ram = null)
