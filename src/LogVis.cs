@@ -121,19 +121,11 @@ namespace QuavaRex
                     break;
                 case Keys.T:
                     map_tracing = !map_tracing;
-                    Syncronise_Log_TO_Main();
-                    if (map_tracing)
-                        MapTracerCallback(view_start, view_end);
-                    else
-                        MapTracerCallback(0, 0);
+                    Show_On_Map(MapTracerCallback, map_tracing);
                     break;
                 case Keys.F12:
                     knock_histogram = !knock_histogram;
-                    Syncronise_Log_TO_Main();
-                    if (knock_histogram)
-                        KnockHistogramCallback(view_start, view_end);
-                    else
-                        KnockHistogramCallback(0, 0);
+                    Show_On_Map(KnockHistogramCallback, knock_histogram);
                     break;
                 case Keys.D:
                     // keep a copy of our own, so that a log opened or recorded later in the main window leaves this one alone
@@ -158,12 +150,17 @@ namespace QuavaRex
             Invalidate();
         }
 
-        private void Syncronise_Log_TO_Main()
+        // the map reads the main window's log: a detached window hands its own over first
+        private void Show_On_Map(LogRangeCallback callback, bool on)
         {
             if (!logs.Equals(main_window.logs))
             {
                 Syncronise_Log_TO_MainCallback(this, ref logs, number_of_logs, log_filename);
             }
+            if (on)
+                callback(view_start, view_end);
+            else
+                callback(0, 0);
         }
 
         // shows width entries from start, kept inside the log, and keeps the cursor inside what is shown
