@@ -98,6 +98,7 @@ namespace QuavaRex.Tests
             {
                 form_Help help = Application.OpenForms.OfType<form_Help>().Single();
                 Assert.Contains("Ctrl+V", help.Controls.OfType<TextBox>().Single().Text);
+                Assert.Contains("F12", help.Controls.OfType<TextBox>().Single().Text);
                 help.Controls.OfType<CheckBox>().Single().Checked = true;
                 help.Close();
             }

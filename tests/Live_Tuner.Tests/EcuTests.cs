@@ -32,13 +32,11 @@ namespace QuavaRex.Tests
                 Assert.Equal("OpenPort 2.0 Connected", Status(h));
                 Assert.False(h.Get<Button>("b_Connect").Enabled);
                 h.Open_Rom();
-                Harness.Pump(300);
-                Assert.True(h.Get<Button>("b_Connect").Enabled);
+                Assert.True(Harness.Pump_Until(() => h.Get<Button>("b_Connect").Enabled));
                 Assert.True(h.Get<Button>("b_Logging").Enabled);
 
                 Environment.SetEnvironmentVariable("OP20_ECU_ROM", Path.Combine(h.Dir, "unplugged.bin"));
-                Harness.Pump(300);
-                Assert.Equal("OpenPort 2.0 Not Connected", Status(h));
+                Assert.True(Harness.Pump_Until(() => Status(h) == "OpenPort 2.0 Not Connected"));
                 Assert.False(h.Get<Button>("b_Connect").Enabled);
                 Assert.False(h.Get<Button>("b_Logging").Enabled);
             }
@@ -157,7 +155,7 @@ namespace QuavaRex.Tests
             {
                 h.Key(Keys.M);
                 Assert.True(h.Get<CheckBox>("cb_Live_Map_Tracing").Checked);
-                Harness.Pump(300);
+                Assert.True(Harness.Pump_Until(() => h.Get<float>("current_x_axis_percentage") > 0));
                 Assert.Equal(4.5f, h.Get<float>("current_x_axis_percentage"), 3);
                 Assert.Equal(5.5f, h.Get<float>("current_y_axis_percentage"), 3);
                 Assert.Equal(13.007f, h.Get<float>("current_map_ecu_value"), 2);
