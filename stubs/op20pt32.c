@@ -7,7 +7,9 @@
  * named by OP20_ECU_ROM, and the RAM image named by OP20_ECU_RAM, where there is one, at 0x800000.
  * Memory outlives PassThruClose (a powered ECU outlives the cable); it is loaded again only when
  * OP20_ECU_ROM names another file. While OP20_ECU_ROM names no readable file, the cable is unplugged.
- * The ROM's code is not run: RAM holds what was loaded or written.
+ * While OP20_ECU_IGNITION is "off", the ECU is switched off: the cable takes requests and nothing answers.
+ * The ROM's code is not run: RAM holds what was loaded or written. The ROM (below 0x800000) is flash: a write
+ * there is answered and the flash keeps its bytes.
  *
  * Requests (data 00 00 07 E0, mode, 3 address bytes, length):
  *   0x23 reads:  answers 00 00 07 E8 63 and the bytes at the address.
@@ -53,6 +55,12 @@ static int plugged_in(void)
     }
     fclose(f);
     return 1;
+}
+
+static int ignition_off(void)
+{
+    const char *ignition = getenv("OP20_ECU_IGNITION");
+    return ignition != NULL && strcmp(ignition, "off") == 0;
 }
 
 static void load(const char *name, unsigned int address)
@@ -134,7 +142,9 @@ int PassThruWriteMsgs(unsigned int channel_id, unsigned char *msg, unsigned int 
 
     *num_msgs = 1;
     usleep(1000); /* about the time that a request and its answer take on the CAN bus */
-    if (size < 9)
+    if (!plugged_in())
+        return ERR_DEVICE_NOT_CONNECTED;
+    if (size < 9 || ignition_off())
         return STATUS_NOERROR;
     address = (data[5] << 16) | (data[6] << 8) | data[7];
     length = data[8];
@@ -148,7 +158,8 @@ int PassThruWriteMsgs(unsigned int channel_id, unsigned char *msg, unsigned int 
     {
         if (length > size - 9)
             length = size - 9;
-        memcpy(memory + address, data + 9, length);
+        if (address >= RAM_ADDRESS)
+            memcpy(memory + address, data + 9, length);
         reply[4] = 0x7D;
         queue_answer(reply, 5);
     }
@@ -158,6 +169,8 @@ int PassThruWriteMsgs(unsigned int channel_id, unsigned char *msg, unsigned int 
 int PassThruReadMsgs(unsigned int channel_id, unsigned char *msg, unsigned int *num_msgs, unsigned int timeout)
 {
     answer *a;
+    if (!plugged_in())
+        return ERR_DEVICE_NOT_CONNECTED;
     if (queue_count == 0)
     {
         *num_msgs = 0;

@@ -71,6 +71,7 @@ namespace QuavaRex.Tests
             }
             Environment.SetEnvironmentVariable("OP20_ECU_RAM", ram_file);
             Environment.SetEnvironmentVariable("OP20_ECU_ROM", Rom);
+            Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", null);
 
             answer_timer.Tick += Answer_Tick;
             answer_timer.Start();
