@@ -12,6 +12,7 @@ namespace QuavaRex
     {
         private void log_thread_sub()
         {
+            TextWriter tw = null;
             try
             {
                 lock (logs_locker)
@@ -35,7 +36,7 @@ namespace QuavaRex
                 if ((logVis3.logs == null) || logs.Equals(logVis3.logs))
                     logVis3.log_filename = log_filename;
 
-                TextWriter tw = new StreamWriter(Path.Combine(Log_Directory, log_filename));
+                tw = new StreamWriter(Path.Combine(Log_Directory, log_filename));
                 string Log_1_RAM_Address_String = Custom_Log_1_RAM_Address.ToString("x");
                 string Log_2_RAM_Address_String = Custom_Log_2_RAM_Address.ToString("x");
                 string Log_3_RAM_Address_String = Custom_Log_3_RAM_Address.ToString("x");
@@ -226,6 +227,8 @@ namespace QuavaRex
             }
             catch (Exception error)
             {
+                if (tw != null)
+                    tw.Close();
                 this.Invoke(new Action(() => {
                         MessageBox.Show("Error: " + error.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     })

@@ -501,6 +501,7 @@ namespace QuavaRex
                         catch (System.Exception)
                         {
                             retry_count++;
+                            break;
                         }
                     }
                 }
@@ -525,7 +526,7 @@ namespace QuavaRex
 
                 this.Connect();
 
-                while (finished == false)
+                while ((finished == false) && (retry_count < 3))
                 {
                     retry_count++;
 
@@ -693,7 +694,10 @@ namespace QuavaRex
                                 }
                             }
 
-                            offset += pdu_length;
+                            if (bad_frame == false)
+                            {
+                                offset += pdu_length;
+                            }
                         }
                     }
 
@@ -704,7 +708,7 @@ namespace QuavaRex
 
                     total_retry_count += (uint)err_count;
 
-                    if (offset >= length)
+                    if ((offset >= length) || (bad_frame == true))
                     {
                         break;
                     }

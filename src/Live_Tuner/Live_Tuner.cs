@@ -420,7 +420,7 @@ namespace QuavaRex
 			        {             
 	                    String clip_text = Clipboard.GetText();
 	                    
-	                    string[] lines = clip_text.Split('\n');
+	                    string[] lines = clip_text.TrimEnd('\r', '\n').Split('\n');
 	
 		                if(lines.Length + top > dataGridView1.Rows.Count)
 		                    throw new ApplicationException("oops: doing this will exceed the pasteable region");

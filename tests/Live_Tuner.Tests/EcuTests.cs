@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -83,6 +84,11 @@ namespace QuavaRex.Tests
                 h.Grid_Key('+');
                 Assert.Equal(new byte[] { 0x1B, 0x8A }, ecu.ISO15765_Mode23_Fetch(0x80A300, 2));
                 Assert.Empty(h.Boxes);
+
+                // an ECU that answers nothing: the write is given up after its retries and reported
+                Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", "off");
+                h.Grid_Key('+');
+                Assert.StartsWith("Cell KeyPress Error: Error: Retry rewrite exceeded for 0x80A300", h.Boxes.Single());
             }
         }
 
@@ -145,6 +151,15 @@ namespace QuavaRex.Tests
                 Assert.True(lines.Length > 10);
                 Assert.Equal(lines.Length - 1, h.Get<int>("number_of_logs"));
                 Assert.Empty(h.Boxes);
+
+                // the cable pulled while logging: the rows logged until then are all in the file
+                h.Click("b_Logging");
+                Harness.Pump(300);
+                Environment.SetEnvironmentVariable("OP20_ECU_ROM", Path.Combine(h.Dir, "unplugged.bin"));
+                Assert.True(Harness.Pump_Until(() => h.Boxes.Count > 0));
+                Harness.Pump(300);
+                log = Directory.GetFiles(h.Dir, "LiveTuna-90550001.bin-*.csv").OrderBy(File.GetLastWriteTime).Last();
+                Assert.Equal(h.Get<int>("number_of_logs") + 1, File.ReadAllLines(log).Length);
             }
         }
 
@@ -177,6 +192,25 @@ namespace QuavaRex.Tests
                 ProgressBar progress = h.Get<ProgressBar>("progressBar1");
                 Assert.Equal(progress.Maximum, progress.Value);
                 Assert.False(h.Get<Panel>("panel1").Visible);
+
+                Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", "off");
+                h.Click("button1");
+                Assert.Equal("Erase Code error: Error: Retry rewrite exceeded for memory address 0x80C000", h.Boxes.Single());
+                Assert.False(h.Get<Panel>("panel1").Visible);
+                Assert.Equal(DockStyle.None, h.Get<Panel>("panel1").Dock);
+            }
+        }
+
+        [Fact]
+        public void Write_and_Verify_fails_for_a_write_that_never_reads_back()
+        {
+            using (Harness h = new Harness())
+            {
+                // the ECU's flash answers a write and keeps its bytes
+                Task<int> write = Task.Run(() => ecu.Write_and_Verify(0x60200, new byte[] { 0 }, 1));
+                Assert.True(write.Wait(30000));
+                Assert.Equal(-1, write.Result);
+                Assert.Equal(h.Rom_Bytes(0x60200, 1), ecu.ISO15765_Mode23_Fetch(0x60200, 1));
             }
         }
 

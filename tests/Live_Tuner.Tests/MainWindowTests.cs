@@ -132,6 +132,15 @@ namespace QuavaRex.Tests
                 h.Grid_Key('=');
                 Assert.Equal(6.25f, h.Cell(0, 0), 3);
                 Assert.StartsWith("New value (45) is higher than max allowed for \"Boost\"", h.Boxes.Last());
+
+                // a negative value changes by as much of its size as a positive one
+                h.Get<ComboBox>("MapSelector").SelectedItem = "High Octane Timing Map";
+                h.Select(0, 0);
+                h.Answer(Harness.Type("-5"), Harness.Reply(DialogResult.Yes));
+                h.Grid_Key('=');
+                h.Grid_Key('+');
+                Assert.Equal(-5f, h.Cell(0, 0), 3);
+                Assert.StartsWith("New value (-4) is more than 1% different", h.Boxes.Last());
             }
         }
 
@@ -156,6 +165,12 @@ namespace QuavaRex.Tests
                 h.Select(3, 2);
                 h.Grid_Ctrl(Keys.V);
                 Assert.Equal(new[] { 12.5f, 12f, 11.5f, 11f }, new[] { h.Cell(3, 2), h.Cell(4, 2), h.Cell(3, 3), h.Cell(4, 3) });
+
+                // as a spreadsheet copies them: CR LF after each row, into the last rows
+                Clipboard.SetText("13\t12.5\r\n12\t11.5\r\n");
+                h.Select(3, 8);
+                h.Grid_Ctrl(Keys.V);
+                Assert.Equal(new[] { 13f, 12.5f, 12f, 11.5f }, new[] { h.Cell(3, 8), h.Cell(4, 8), h.Cell(3, 9), h.Cell(4, 9) });
                 Assert.Empty(h.Boxes);
             }
         }

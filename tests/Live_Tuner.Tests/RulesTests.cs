@@ -23,6 +23,7 @@ namespace QuavaRex.Tests
         [InlineData("x*1000/256", 256f, 1000f)]
         [InlineData("14.7*128/x", 128f, 14.7f)]
         [InlineData("x-20", 15f, -5f)]
+        [InlineData("x-40+2", 100f, 62f)]
         [InlineData("x*4+128", 100f, 528f)]
         [InlineData("(x-128)/4", 100f, -7f)]
         [InlineData("x", 7000f, 7000f)]

@@ -48,7 +48,7 @@ namespace QuavaRex
                         bool cell_ok = true;
                         if (check_bounds)
                         {
-                            if (Math.Abs(old_value - new_value) / old_value > Range_Check)
+                            if (Math.Abs(old_value - new_value) / Math.Abs(old_value) > Range_Check)
                             {
                                 if (MessageBox.Show("New value (" + new_value.ToString() + ") is more than " +
                                                     (Range_Check * 100).ToString() +
@@ -97,7 +97,7 @@ namespace QuavaRex
                         bool cell_ok = true;
                         if (check_bounds)
                         {
-                            if (Math.Abs(old_value - new_value) / old_value > Range_Check)
+                            if (Math.Abs(old_value - new_value) / Math.Abs(old_value) > Range_Check)
                             {
                                 if (MessageBox.Show("New value (" + new_value.ToString() + ") is more than " +
                                                     (Range_Check * 100).ToString() +
@@ -196,7 +196,7 @@ namespace QuavaRex
                                 bool cell_ok = true;
                                 if (check_bounds)
                                 {
-                                    if (Math.Abs(old_value - new_value) / old_value > Range_Check)
+                                    if (Math.Abs(old_value - new_value) / Math.Abs(old_value) > Range_Check)
                                     {
                                         if (MessageBox.Show("New value (" + new_value.ToString() + ") is more than "+
                                                             (Range_Check * 100).ToString() + 
@@ -272,7 +272,7 @@ namespace QuavaRex
                                 bool cell_ok = true;
                                 if (check_bounds)
                                 {
-                                    if (Math.Abs(old_value - new_value) / old_value > Range_Check)
+                                    if (Math.Abs(old_value - new_value) / Math.Abs(old_value) > Range_Check)
                                     {
                                         if (MessageBox.Show("New value (" + new_value.ToString() + ") is more than " + 
                                                             (Range_Check * 100).ToString() +
@@ -802,6 +802,7 @@ namespace QuavaRex
         {
             uint TESTING_BLOCK_SIZE = 0x40;
 
+            try
             {
                 _j2534.Disconnect();
 
@@ -842,6 +843,13 @@ namespace QuavaRex
                 panel1.SendToBack();
                 panel1.Hide();
                 panel1.Dock = DockStyle.None;
+            }
+            catch (Exception err)
+            {
+                panel1.SendToBack();
+                panel1.Hide();
+                panel1.Dock = DockStyle.None;
+                MessageBox.Show("Erase Code error: " + err.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
         #endregion Erase Code
