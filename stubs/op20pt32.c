@@ -169,8 +169,6 @@ int PassThruWriteMsgs(unsigned int channel_id, unsigned char *msg, unsigned int 
 int PassThruReadMsgs(unsigned int channel_id, unsigned char *msg, unsigned int *num_msgs, unsigned int timeout)
 {
     answer *a;
-    if (!plugged_in())
-        return ERR_DEVICE_NOT_CONNECTED;
     if (queue_count == 0)
     {
         *num_msgs = 0;
