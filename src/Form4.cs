@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace QuavaRex
 {
-    // Settings (F10): shows and edits the values that Form1_Load and form4_FormClosed read from HKCU\SOFTWARE\LiveTuna, as they are stored.
+    // Settings (F10): shows and edits the values that Live_Tuner_Load and form4_FormClosed read from HKCU\SOFTWARE\LiveTuna, as they are stored.
     public class Form4 : Form
     {
         private static string[] setting_names = { "WOT_TPS_Threshold", "WOT_Time_Threshold", "Automatically_Start_Logging", "Graph_Update_Period",

@@ -14,7 +14,7 @@ namespace QuavaRex
             this.b_Logging = new Button();
             this.b_RAM_ROM_Compare = new Button();
             this.b_RAM_Map = new Button();
-            this.button1 = new Button();
+            this.b_Erase_Code = new Button();
             this.b_Log_Visualiser = new Button();
             this.Simulate_Log = new Button();
             this.MapSelector = new ComboBox();
@@ -69,10 +69,10 @@ namespace QuavaRex
             this.b_RAM_Map.Size = new Size(80, 24);
             this.b_RAM_Map.Text = "RAM Map";
             this.b_RAM_Map.Click += new EventHandler(this.b_RAM_Map_Click);
-            this.button1.Location = new Point(598, 8);
-            this.button1.Size = new Size(80, 24);
-            this.button1.Text = "Erase Code";
-            this.button1.Click += new EventHandler(this.button1_Click);
+            this.b_Erase_Code.Location = new Point(598, 8);
+            this.b_Erase_Code.Size = new Size(80, 24);
+            this.b_Erase_Code.Text = "Erase Code";
+            this.b_Erase_Code.Click += new EventHandler(this.b_Erase_Code_Click);
             this.b_Log_Visualiser.Location = new Point(684, 8);
             this.b_Log_Visualiser.Size = new Size(100, 24);
             this.b_Log_Visualiser.Text = "Log Visualiser";
@@ -222,7 +222,7 @@ namespace QuavaRex
             this.Controls.Add(this.b_Logging);
             this.Controls.Add(this.b_RAM_ROM_Compare);
             this.Controls.Add(this.b_RAM_Map);
-            this.Controls.Add(this.button1);
+            this.Controls.Add(this.b_Erase_Code);
             this.Controls.Add(this.b_Log_Visualiser);
             this.Controls.Add(this.Simulate_Log);
             this.Controls.Add(this.MapSelector);
@@ -232,8 +232,8 @@ namespace QuavaRex
             this.Controls.Add(this.statusStrip1);
             this.KeyPreview = true;
             this.Text = "Live Tuner";
-            this.Load += new EventHandler(this.Form1_Load);
-            this.FormClosing += new FormClosingEventHandler(this.Live_Tuner_Form1Closing);
+            this.Load += new EventHandler(this.Live_Tuner_Load);
+            this.FormClosing += new FormClosingEventHandler(this.Live_Tuner_FormClosing);
             this.KeyDown += new KeyEventHandler(this.Live_Tuner_KeyDown);
             this.KeyUp += new KeyEventHandler(this.Live_Tuner_KeyUp);
             this.Deactivate += new EventHandler(this.Live_Tuner_Deactivate);

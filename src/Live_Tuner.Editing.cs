@@ -798,7 +798,7 @@ namespace QuavaRex
 
 
         #region Erase Code
-        private void button1_Click(object sender, EventArgs e)
+        private void b_Erase_Code_Click(object sender, EventArgs e)
         {
             uint TESTING_BLOCK_SIZE = 0x40;
 
@@ -853,7 +853,7 @@ namespace QuavaRex
             }
         }
         #endregion Erase Code
-        private void Live_Tuner_Form1Closing(object sender, FormClosingEventArgs e)
+        private void Live_Tuner_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (logging)
             {

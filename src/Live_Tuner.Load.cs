@@ -17,7 +17,7 @@ namespace QuavaRex
 {
 	public partial class Live_Tuner : Form
     {
-        private void Form1_Load(object sender, System.EventArgs e)
+        private void Live_Tuner_Load(object sender, System.EventArgs e)
         {
             string appversion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 			this.Text += " (build " + appversion + ")";
@@ -34,7 +34,7 @@ namespace QuavaRex
             SetDoubleBuffered(this.dataGridView1);
             SetDoubleBuffered(this.panel1);
 
-            this.MapSelector.MouseWheel += new MouseEventHandler(this.comboBox1_MouseWheel);
+            this.MapSelector.MouseWheel += new MouseEventHandler(this.MapSelector_MouseWheel);
 
             toolStripStatusLabel1.Alignment = ToolStripItemAlignment.Left;
             toolStripStatusLabel1.TextAlign = ContentAlignment.MiddleLeft;

@@ -247,7 +247,7 @@ namespace QuavaRex
 			}
 		}
 
-		private void comboBox1_MouseWheel(object sender, MouseEventArgs e)
+		private void MapSelector_MouseWheel(object sender, MouseEventArgs e)
 		{
 		    HandledMouseEventArgs hme = e as HandledMouseEventArgs;
 

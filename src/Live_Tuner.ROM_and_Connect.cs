@@ -181,7 +181,7 @@ namespace QuavaRex
                     b_Open_ROM_File.Enabled = false;
                     b_RAM_ROM_Compare.Enabled = true;
                     live_tuner_connected = true;
-                    button1.Enabled = false;
+                    b_Erase_Code.Enabled = false;
                 }
                 catch (System.Exception err)
                 {
@@ -204,7 +204,7 @@ namespace QuavaRex
                 b_RAM_ROM_Compare.Enabled = false;
                 b_Open_ROM_File.Enabled = true;
                 live_tuner_connected = false;
-                button1.Enabled = true;
+                b_Erase_Code.Enabled = true;
             }
         }
 

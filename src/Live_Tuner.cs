@@ -127,7 +127,7 @@ namespace QuavaRex
 		private Button b_Open_ROM_File;
 		private Panel panel1;
 		private ProgressBar progressBar1;
-		private Button button1;
+		private Button b_Erase_Code;
 		private Label label1;
 		private StatusStrip statusStrip1;
 		private ToolStripStatusLabel toolStripStatusLabel1;

@@ -185,7 +185,7 @@ namespace QuavaRex.Tests
         {
             using (Harness h = new Harness())
             {
-                h.Click("button1");
+                h.Click("b_Erase_Code");
                 byte[] pattern = Enumerable.Range(0, 32).SelectMany(i => new byte[] { 0xDE, 0xAD }).ToArray();
                 Assert.Equal(pattern, ecu.ISO15765_Mode23_Fetch(0x80C000, 64));
                 Assert.Equal(pattern, ecu.ISO15765_Mode23_Fetch(0x80D440, 64));
@@ -194,7 +194,7 @@ namespace QuavaRex.Tests
                 Assert.False(h.Get<Panel>("panel1").Visible);
 
                 Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", "off");
-                h.Click("button1");
+                h.Click("b_Erase_Code");
                 Assert.Equal("Erase Code error: Error: Retry rewrite exceeded for memory address 0x80C000", h.Boxes.Single());
                 Assert.False(h.Get<Panel>("panel1").Visible);
                 Assert.Equal(DockStyle.None, h.Get<Panel>("panel1").Dock);
