@@ -815,22 +815,22 @@ namespace QuavaRex
                 progressBar1.Step = Convert.ToInt32(TESTING_BLOCK_SIZE);
                 progressBar1.Value = 0;
 
-                byte[] wrute_me = new byte[TESTING_BLOCK_SIZE * 2];
-                int jon;
-                for (jon = 0; jon < (TESTING_BLOCK_SIZE - 1); jon += 2)
+                byte[] write_me = new byte[TESTING_BLOCK_SIZE * 2];
+                int i;
+                for (i = 0; i < (TESTING_BLOCK_SIZE - 1); i += 2)
                 {
-                    wrute_me[jon] = 0xDE;
-                    wrute_me[jon + 1] = 0xAD;
+                    write_me[i] = 0xDE;
+                    write_me[i + 1] = 0xAD;
                 }
 
-                uint LocalAfter_End = 0x0080D450;
+                uint after_end_address = 0x0080D450;
 
                 uint testing_address = 0x0080C000;
-                while (testing_address < LocalAfter_End)
+                while (testing_address < after_end_address)
                 {
                     label1.Text = "... testing 0x" + testing_address.ToString("X");
 
-                    if (_j2534.Write_and_Verify(testing_address, wrute_me, TESTING_BLOCK_SIZE) != 0)
+                    if (_j2534.Write_and_Verify(testing_address, write_me, TESTING_BLOCK_SIZE) != 0)
                         throw new ApplicationException("Error: Retry rewrite exceeded for memory address 0x" + testing_address.ToString("X"));
 
                     progressBar1.PerformStep();

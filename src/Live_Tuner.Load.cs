@@ -724,8 +724,8 @@ namespace QuavaRex
                 if (_xmlStack.Count == 0) MessageBox.Show("ERROR: No definition file exists for \"" + xmlid + "\"");
                 else
                 {
-                    int blah = (((XmlDocument)_xmlStack.Peek()).BaseURI).LastIndexOf('/');
-                    MessageBox.Show("ERROR: Definition file \"" + (((XmlDocument)_xmlStack.Peek()).BaseURI).Substring(blah + 1) + "\" includes \"" + xmlid +
+                    int last_slash = (((XmlDocument)_xmlStack.Peek()).BaseURI).LastIndexOf('/');
+                    MessageBox.Show("ERROR: Definition file \"" + (((XmlDocument)_xmlStack.Peek()).BaseURI).Substring(last_slash + 1) + "\" includes \"" + xmlid +
                                     "\" which isn't represented by any of the xml files in your metadata directory");
                 }
                 return null;

@@ -22,11 +22,11 @@ namespace QuavaRex
 
             MapSelector.Items.Clear();
 
-            IOrderedEnumerable<String> keys1 = from x in maps.Keys.Cast<String>()//Sort Map Names
+            IOrderedEnumerable<String> sorted_keys = from x in maps.Keys.Cast<String>()//Sort Map Names
                                                orderby x
                                                select x;
 
-            foreach (String Key in keys1)
+            foreach (String Key in sorted_keys)
             {
                 if (((Hashtable)maps[Key])["lt-group"] != null && ushort.Parse(((Hashtable)maps[Key])["lt-group"].ToString(), NumberStyles.HexNumber) == Current_Alt_Map) //Populate /RAM maps
                 {
@@ -39,7 +39,7 @@ namespace QuavaRex
             MapSelector.Items.Add("---------------------- 'ALL' MAPS BELOW ----------------------");
 
 
-            foreach (String Key in keys1)
+            foreach (String Key in sorted_keys)
             {
                 if (((Hashtable)maps[Key])["lt-group"] != null && ushort.Parse(((Hashtable)maps[Key])["lt-group"].ToString(), NumberStyles.HexNumber) == 0x0a) //Populate /RAM maps
                 {
