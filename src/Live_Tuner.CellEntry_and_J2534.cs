@@ -660,9 +660,9 @@ namespace QuavaRex
                     //Select packet size
                     UInt32 pdu_length = length - offset;
 
-                    if (pdu_length > 64)
+                    if (pdu_length > max_pdu_length)
                     {
-                        pdu_length = 64;
+                        pdu_length = max_pdu_length;
                     }
 
                     byte[] Messages = new byte[length];

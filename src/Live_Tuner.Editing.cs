@@ -609,7 +609,7 @@ namespace QuavaRex
             }
             catch (Exception)
             {
-                WOT_TPS_Threshold = 70;
+                WOT_TPS_Threshold = DefaultConfigValues.WOT_TPS_Threshold;
                 key.SetValue("WOT_TPS_Threshold", WOT_TPS_Threshold);
             }
             try
@@ -618,7 +618,7 @@ namespace QuavaRex
             }
             catch (Exception)
             {
-                WOT_Time_Threshold = 0.5f;
+                WOT_Time_Threshold = DefaultConfigValues.WOT_Time_Threshold;
                 key.SetValue("WOT_Time_Threshold", WOT_Time_Threshold);
             }
             try
@@ -636,7 +636,7 @@ namespace QuavaRex
             }
             catch (Exception)
             {
-                Graph_Update_Period = 40;
+                Graph_Update_Period = DefaultConfigValues.Graph_Update_Period;
                 key.SetValue("Graph_Update_Period", Graph_Update_Period);
             }
             refresh_graphs_timer.Interval = Graph_Update_Period;
@@ -810,7 +810,7 @@ namespace QuavaRex
                 panel1.Show();
                 panel1.BringToFront();
                 progressBar1.BringToFront();
-                progressBar1.Minimum = 00;
+                progressBar1.Minimum = 0;
                 progressBar1.Maximum = 0x1450;
                 progressBar1.Step = Convert.ToInt32(TESTING_BLOCK_SIZE);
                 progressBar1.Value = 0;

@@ -177,7 +177,7 @@ namespace QuavaRex
             }
             catch (Exception)
             {
-                WOT_TPS_Threshold = 70.0f;
+                WOT_TPS_Threshold = DefaultConfigValues.WOT_TPS_Threshold;
                 livetunakey.SetValue("WOT_TPS_Threshold", WOT_TPS_Threshold);
             }
 
@@ -187,7 +187,7 @@ namespace QuavaRex
             }
             catch (Exception)
             {
-                WOT_Time_Threshold = 0.5f;
+                WOT_Time_Threshold = DefaultConfigValues.WOT_Time_Threshold;
                 livetunakey.SetValue("WOT_Time_Threshold", WOT_Time_Threshold);
             }
 
@@ -207,7 +207,7 @@ namespace QuavaRex
             }
             catch (Exception)
             {
-                Graph_Update_Period = 40;
+                Graph_Update_Period = DefaultConfigValues.Graph_Update_Period;
                 livetunakey.SetValue("Graph_Update_Period", Graph_Update_Period);
             }
 
