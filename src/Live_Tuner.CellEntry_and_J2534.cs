@@ -73,11 +73,11 @@ namespace QuavaRex
 
                     if (storagetype.Equals("int8"))
                     {
-                        _rawValue[active_element] = (int)((sbyte)value);
+                        _rawValue[active_element] = (sbyte)value;
                     }
                     else if (storagetype.Equals("int16"))
                     {
-                        _rawValue[active_element] = (int)((short)value);
+                        _rawValue[active_element] = (short)value;
                     }
                     else
                     {
@@ -253,7 +253,7 @@ namespace QuavaRex
 
             public String J2534_Detect_OP20()
             {
-                IntPtr buf = Marshal.AllocHGlobal((int)1024);
+                IntPtr buf = Marshal.AllocHGlobal(1024);
 
                 if (PassThruIoctl(0, TX_IOCTL_GET_DEVICE_INSTANCES, IntPtr.Zero, buf) == 0)
                 {
@@ -478,7 +478,7 @@ namespace QuavaRex
                             }
                             else
                             {
-                                UInt32 response_mode = (UInt32)Marshal.ReadByte(pMsgs, 28);
+                                UInt32 response_mode = Marshal.ReadByte(pMsgs, 28);
 
                                 if ((response_mode == 0x63) && ((UInt32)Marshal.ReadInt32(pMsgs, 16) == (length + 5)))
                                 {
@@ -575,7 +575,7 @@ namespace QuavaRex
                         }
                         else
                         {
-                            UInt32 response_mode = (UInt32)Marshal.ReadByte(pMsgs, 28);
+                            UInt32 response_mode = Marshal.ReadByte(pMsgs, 28);
 
                             if (response_mode == 0x7D)
                             {

@@ -101,7 +101,7 @@ namespace QuavaRex
                         logs[number_of_logs].maf_iat = Response_Buffer[20] - 40;
                         logs[number_of_logs].stft = (float)(0.1953125 * Response_Buffer[21]) - 25;
                         logs[number_of_logs].ltft_inuse = (float)(0.1953125 * Response_Buffer[22]) - 25;
-                        logs[number_of_logs].maf_volts = (float)(5 * Response_Buffer[23] / 255f);
+                        logs[number_of_logs].maf_volts = 5 * Response_Buffer[23] / 255f;
                         logs[number_of_logs].map_calcs = (float)((uint)((Response_Buffer[24] * 256) + Response_Buffer[25])) * 100f / 16384f;
                         logs[number_of_logs].maf_calcs = (float)((uint)((Response_Buffer[26] * 256) + Response_Buffer[27])) * 100f / 16384f;
                         logs[number_of_logs].knock_base = Response_Buffer[28];

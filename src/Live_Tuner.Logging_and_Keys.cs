@@ -330,7 +330,7 @@ namespace QuavaRex
 				for(int x=0; x<(int)x_count; x++)
 				{
 					rom = LocalROM_Query(uint.Parse(currentMap["address"].ToString(), NumberStyles.HexNumber) + (uint)(x * y_count * el_size), el_size * y_count);
-					ecu = _j2534.ISO15765_Mode23_Fetch((uint)(tcu_mem), el_size * y_count);	
+					ecu = _j2534.ISO15765_Mode23_Fetch(tcu_mem, el_size * y_count);	
 					
 					for(int i = 0; i < (el_size * y_count); i++)
 					{			

@@ -83,24 +83,24 @@ namespace QuavaRex
                         throw new ApplicationException("Error: No address attribute setup for map \"" + Key + "\"");
                     }
 
-                    if ((Hashtable)scalings[h["scaling"]] == null)
+                    if (scalings[h["scaling"]] == null)
                     {
                         throw new ApplicationException("... scaling missing for map '" + Key + "'");
                     }
 
                     if (((Hashtable)scalings[h["scaling"].ToString()])["min"] == null)
                     {
-                        throw new ApplicationException("... min attribute for scaling '" + (String)h["scaling"] + "' not set");
+                        throw new ApplicationException("... min attribute for scaling '" + h["scaling"] + "' not set");
                     }
 
                     if (((Hashtable)scalings[h["scaling"].ToString()])["max"] == null)
                     {
-                        throw new ApplicationException("... max attribute for scaling '" + (String)h["scaling"] + "' not set");
+                        throw new ApplicationException("... max attribute for scaling '" + h["scaling"] + "' not set");
                     }
 
                     if (((Hashtable)scalings[h["scaling"].ToString()])["inc"] == null)
                     {
-                        throw new ApplicationException("... inc attribute for scaling '" + (String)h["scaling"] + "' not set");
+                        throw new ApplicationException("... inc attribute for scaling '" + h["scaling"] + "' not set");
                     }
 
 
@@ -115,7 +115,7 @@ namespace QuavaRex
                         throw new ApplicationException("Error: No type attribute setup for map \"" + Key + "\"");
                     }
 
-                    string h_type = (String)h["type"].ToString();
+                    string h_type = h["type"].ToString();
 
                     if (h_type.Equals("1D"))  //h_type = "1D"
                     {
@@ -153,7 +153,7 @@ namespace QuavaRex
 
                         if (!Key.Contains("MAF Scaling"))
                         {
-                            byte[] temp_header = LocalROM_Query((uint)(uint.Parse(h["address"].ToString(), NumberStyles.HexNumber) - header_size), (uint)header_size);
+                            byte[] temp_header = LocalROM_Query(uint.Parse(h["address"].ToString(), NumberStyles.HexNumber) - header_size, header_size);
                             h["header"] = temp_header;
                             h_memory_block = h_memory_block + header_size;
                         }
@@ -167,7 +167,7 @@ namespace QuavaRex
                                 throw new ApplicationException("Error: No x-axis address attribute setup for map \"" + Key + "\"");
                             }
 
-                            byte[] axis_header = LocalROM_Query((uint)(uint.Parse(h["x-axis-address"].ToString(), NumberStyles.HexNumber) - 2), 2);
+                            byte[] axis_header = LocalROM_Query(uint.Parse(h["x-axis-address"].ToString(), NumberStyles.HexNumber) - 2, 2);
                             x_axis_size = (uint)(axis_header[0] * 256 + axis_header[1]);
 
                             if (x_axis_size != uint.Parse(h["x-axis-elements-configured"].ToString()))
@@ -193,7 +193,7 @@ namespace QuavaRex
                                 throw new ApplicationException("Error: No x-axis address attribute setup for map \"" + Key + "\"");
                             }
 
-                            byte[] axis_header = LocalROM_Query((uint)(uint.Parse(h["y-axis-address"].ToString(), NumberStyles.HexNumber) - 2), 2);
+                            byte[] axis_header = LocalROM_Query(uint.Parse(h["y-axis-address"].ToString(), NumberStyles.HexNumber) - 2, 2);
                             y_axis_size = (uint)(axis_header[0] * 256 + axis_header[1]);
                             if (y_axis_size != uint.Parse(h["y-axis-elements-configured"].ToString()))
                             {
@@ -228,7 +228,7 @@ namespace QuavaRex
                             element_size = 2;
                         }
 
-                        byte[] temp_header = LocalROM_Query((uint)(uint.Parse(h["address"].ToString(), NumberStyles.HexNumber) - header_size), (uint)header_size);
+                        byte[] temp_header = LocalROM_Query(uint.Parse(h["address"].ToString(), NumberStyles.HexNumber) - header_size, header_size);
                         h["header"] = temp_header;
                         h_memory_block = h_memory_block + header_size;
 
@@ -238,7 +238,7 @@ namespace QuavaRex
                             throw new ApplicationException("Error: No x-axis address attribute setup for map \"" + Key + "\"");
                         }
 
-                        byte[] axis_header = LocalROM_Query((uint)(uint.Parse(h["x-axis-address"].ToString(), NumberStyles.HexNumber) - 2), 2);
+                        byte[] axis_header = LocalROM_Query(uint.Parse(h["x-axis-address"].ToString(), NumberStyles.HexNumber) - 2, 2);
                         x_axis_size = (uint)(axis_header[0] * 256 + axis_header[1]);
 
                         if (x_axis_size != uint.Parse(h["x-axis-elements-configured"].ToString()))
@@ -259,7 +259,7 @@ namespace QuavaRex
                             throw new ApplicationException("Error: No x-axis address attribute setup for map \"" + Key + "\"");
                         }
 
-                        axis_header = LocalROM_Query((uint)(uint.Parse(h["y-axis-address"].ToString(), NumberStyles.HexNumber) - 2), 2);
+                        axis_header = LocalROM_Query(uint.Parse(h["y-axis-address"].ToString(), NumberStyles.HexNumber) - 2, 2);
                         y_axis_size = (uint)(axis_header[0] * 256 + axis_header[1]);
                         if (y_axis_size != uint.Parse(h["y-axis-elements-configured"].ToString()))
                         {
@@ -319,13 +319,13 @@ namespace QuavaRex
 
                             if (element_size == 2)
                             {
-                                ce.rawValue = (int)bf_temp[y_cx * element_size] * 256 + (int)bf_temp[(y_cx * element_size) + 1];
+                                ce.rawValue = bf_temp[y_cx * element_size] * 256 + bf_temp[(y_cx * element_size) + 1];
 
                                 h_memory_block = h_memory_block + 2;
                             }
                             else if (element_size == 1)
                             {
-                                ce.rawValue = (int)bf_temp[y_cx * element_size];
+                                ce.rawValue = bf_temp[y_cx * element_size];
                                 h_memory_block = h_memory_block + 1;
                             }
 

@@ -64,7 +64,7 @@ namespace QuavaRex
                     for (UInt32 x_counter = 0; x_counter < x_axis_elements; x_counter++)
                     {
                         UInt32 X_Integer = (UInt32)(local_array[2 * (int)x_counter] * 256 + local_array[(2 * (int)x_counter) + 1]);
-                        Single X_Axis_Value = (Single)doMath(((Hashtable)scalings[Current_Map["x-axis-scaling"]])["toexpr"].ToString(), (Single)X_Integer);
+                        Single X_Axis_Value = doMath(((Hashtable)scalings[Current_Map["x-axis-scaling"]])["toexpr"].ToString(), X_Integer);
                         X_Axis[x_counter] = X_Axis_Value;
                         DataGridViewColumn column = new DataGridViewTextBoxColumn {
                             Name = "X_" + X_Axis_Value.ToString(),
@@ -152,7 +152,7 @@ namespace QuavaRex
                     for (int y_axis_counter = 0; y_axis_counter < y_axis_elements; y_axis_counter++)
                     {
                         UInt32 y_axis_value = (UInt32)(array[(2 * y_axis_counter)] * 256 + array[(2 * y_axis_counter) + 1]);
-                        Single Y_Axis_Value = (Single)doMath(((Hashtable)scalings[Current_Map["y-axis-scaling"]])["toexpr"].ToString(), (Single)y_axis_value);
+                        Single Y_Axis_Value = doMath(((Hashtable)scalings[Current_Map["y-axis-scaling"]])["toexpr"].ToString(), y_axis_value);
                         this.Y_Axis[y_axis_counter] = Y_Axis_Value;
                         DataGridViewRow Row = new DataGridViewRow {
                             Height = CellHeight,
@@ -211,7 +211,7 @@ namespace QuavaRex
                 for (UInt32 x_counter = 0; x_counter < x_axis_elements; x_counter++)
                 {
                     UInt32 X_Integer = (UInt32)(local_array[2 * (int)x_counter] * 256 + local_array[(2 * (int)x_counter) + 1]);
-                    Single X_Axis_Value = (Single)doMath(((Hashtable)scalings[Current_Map["x-axis-scaling"]])["toexpr"].ToString(), (Single)X_Integer);
+                    Single X_Axis_Value = doMath(((Hashtable)scalings[Current_Map["x-axis-scaling"]])["toexpr"].ToString(), X_Integer);
                     X_Axis[x_counter] = X_Axis_Value;
                     DataGridViewColumn column = new DataGridViewTextBoxColumn {
                         Name = "X_" + X_Axis_Value.ToString(),
@@ -245,7 +245,7 @@ namespace QuavaRex
                 for (int y_axis_counter = 0; y_axis_counter < y_axis_elements; y_axis_counter++)
                 {
                     UInt32 y_axis_value = (UInt32)(array[(2 * y_axis_counter)] * 256 + array[(2 * y_axis_counter) + 1]);
-                    Single Y_Axis_Value = (Single)doMath(((Hashtable)scalings[Current_Map["y-axis-scaling"]])["toexpr"].ToString(), (Single)y_axis_value);
+                    Single Y_Axis_Value = doMath(((Hashtable)scalings[Current_Map["y-axis-scaling"]])["toexpr"].ToString(), y_axis_value);
                     Y_Axis[y_axis_counter] = Y_Axis_Value;
                     DataGridViewRow Row = new DataGridViewRow {
                         Height = CellHeight,

@@ -13,10 +13,9 @@ namespace QuavaRex
     {
         private void Load_XML()
         {
-            byte[] temp = new byte[4096];
             xmlStack = new Stack();
 
-            temp = LocalROM_Query(0x5002A, 0x04);
+            byte[] temp = LocalROM_Query(0x5002A, 0x04);
 
             string xmlid = temp[0].ToString("X2") + temp[1].ToString("X2") + temp[2].ToString("X2") + temp[3].ToString("X2");
 
