@@ -442,7 +442,7 @@ namespace QuavaRex
                         bool[] valid_elements = new bool[4096];
                         uint[] element_addresses = new uint[4096];
 
-                        #region Build sud_Data (for the subroutine)
+                        #region Build sub_Data (for the subroutine)
                         for (int x = 0; x < dataGridView1.Columns.Count; x++)
                         {
                             for (int y = 0; y < dataGridView1.Rows.Count; y++)
@@ -509,7 +509,7 @@ namespace QuavaRex
 
 
                         }
-                        #endregion Build sud_Data (for the subroutine)
+                        #endregion Build sub_Data (for the subroutine)
 
                     } // lock ECU_Communications
                 }// If changed cell(s)... 
@@ -524,8 +524,6 @@ namespace QuavaRex
 
             e.Handled = true;
         }
-        #region sprintf.cs
-
         private static string sprintf(string format, float input)
         {
             string temp = "";
@@ -547,7 +545,6 @@ namespace QuavaRex
             }
             return temp;
         }
-        #endregion sprintf.cs
         private void b_Log_Visualiser_Click(object sender, EventArgs e)
         {
             Log_Visualiser();

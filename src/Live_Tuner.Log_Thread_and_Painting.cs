@@ -259,43 +259,41 @@ namespace QuavaRex
 
         private void dataGridView1_CellPainting(object sender, DataGridViewCellPaintingEventArgs e)
         {
+            StringFormat formatter = new StringFormat();
+            formatter.Alignment = StringAlignment.Center;
+            formatter.LineAlignment = StringAlignment.Center;
+            Rectangle r1 = new Rectangle(e.CellBounds.X, e.CellBounds.Y, e.CellBounds.Width - 1, e.CellBounds.Height);
+
+            Brush gridBrush = new SolidBrush(this.dataGridView1.GridColor);
+            Brush colorbackBrush;
+            if (e.Value != null)
             {
-                StringFormat formatter = new StringFormat();
-                formatter.Alignment = StringAlignment.Center;
-                formatter.LineAlignment = StringAlignment.Center;
-                Rectangle r1 = new Rectangle(e.CellBounds.X, e.CellBounds.Y, e.CellBounds.Width - 1, e.CellBounds.Height);
-
-                Brush gridBrush = new SolidBrush(this.dataGridView1.GridColor);
-                Brush colorbackBrush;
-                if (e.Value != null)
-                {
-                    CellEntry cell = (CellEntry)dataGridView1[e.ColumnIndex, e.RowIndex].Tag;
-                    colorbackBrush = new SolidBrush(Color.FromArgb(ColorMap[(int)(cell.colormap_index * ColorMap_count), 0], ColorMap[(int)(cell.colormap_index * ColorMap_count), 1], ColorMap[(int)(cell.colormap_index * ColorMap_count), 2]));
-                }
-                else
-                    colorbackBrush = new SolidBrush(e.CellStyle.BackColor);
-                Pen gridLinePen = new Pen(gridBrush);
-
-                if ((e.State & DataGridViewElementStates.Selected) == DataGridViewElementStates.Selected)
-                    e.Graphics.FillRectangle(new SolidBrush(Color.LightSteelBlue), r1);
-                else
-                    e.Graphics.FillRectangle(colorbackBrush, e.CellBounds);
-
-                e.Graphics.DrawLine(gridLinePen, e.CellBounds.Left, e.CellBounds.Bottom - 1, e.CellBounds.Right - 1, e.CellBounds.Bottom - 1);
-                e.Graphics.DrawLine(gridLinePen, e.CellBounds.Right - 1, e.CellBounds.Top, e.CellBounds.Right - 1, e.CellBounds.Bottom);
-
-                if (e.Value != null)
-                {
-                    r1 = new Rectangle(e.CellBounds.X, e.CellBounds.Y - 1, e.CellBounds.Width - 1, e.CellBounds.Height);
-                    CellEntry cell = (CellEntry)dataGridView1[e.ColumnIndex, e.RowIndex].Tag;
-                    if (cell.hasChanged)
-                        e.Graphics.DrawString(cell.formattedValue, e.CellStyle.Font, new SolidBrush(Color.Blue), r1, formatter);
-                    else
-                        e.Graphics.DrawString(cell.formattedValue, e.CellStyle.Font, new SolidBrush(dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor), r1, formatter);
-                }
-                e.CellStyle.ForeColor = Color.White;
-                e.Handled = true;
+                CellEntry cell = (CellEntry)dataGridView1[e.ColumnIndex, e.RowIndex].Tag;
+                colorbackBrush = new SolidBrush(Color.FromArgb(ColorMap[(int)(cell.colormap_index * ColorMap_count), 0], ColorMap[(int)(cell.colormap_index * ColorMap_count), 1], ColorMap[(int)(cell.colormap_index * ColorMap_count), 2]));
             }
+            else
+                colorbackBrush = new SolidBrush(e.CellStyle.BackColor);
+            Pen gridLinePen = new Pen(gridBrush);
+
+            if ((e.State & DataGridViewElementStates.Selected) == DataGridViewElementStates.Selected)
+                e.Graphics.FillRectangle(new SolidBrush(Color.LightSteelBlue), r1);
+            else
+                e.Graphics.FillRectangle(colorbackBrush, e.CellBounds);
+
+            e.Graphics.DrawLine(gridLinePen, e.CellBounds.Left, e.CellBounds.Bottom - 1, e.CellBounds.Right - 1, e.CellBounds.Bottom - 1);
+            e.Graphics.DrawLine(gridLinePen, e.CellBounds.Right - 1, e.CellBounds.Top, e.CellBounds.Right - 1, e.CellBounds.Bottom);
+
+            if (e.Value != null)
+            {
+                r1 = new Rectangle(e.CellBounds.X, e.CellBounds.Y - 1, e.CellBounds.Width - 1, e.CellBounds.Height);
+                CellEntry cell = (CellEntry)dataGridView1[e.ColumnIndex, e.RowIndex].Tag;
+                if (cell.hasChanged)
+                    e.Graphics.DrawString(cell.formattedValue, e.CellStyle.Font, new SolidBrush(Color.Blue), r1, formatter);
+                else
+                    e.Graphics.DrawString(cell.formattedValue, e.CellStyle.Font, new SolidBrush(dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor), r1, formatter);
+            }
+            e.CellStyle.ForeColor = Color.White;
+            e.Handled = true;
         }
 
         private void dataGridView_X_Axis_CellPainting(object sender, DataGridViewCellPaintingEventArgs e)

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QuavaRex.Tests
 {
-    // Issue 3: Form3 for * and =, Form4 for the settings (F10), form_Help.
+    // Form3 for * and =, Form4 for the settings (F10), form_Help.
     public class DialogTests
     {
         [Fact]

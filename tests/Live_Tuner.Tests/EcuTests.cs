@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QuavaRex.Tests
 {
-    // Issue 5: the jobs that talk to the car through J2534, the OpenPort 2.0 stand-in and its ECU.
+    // The jobs that talk to the car through J2534, the OpenPort 2.0 stand-in and its ECU.
     public class EcuTests
     {
         // the ECU's memory as the project's own J2534 reads and writes it

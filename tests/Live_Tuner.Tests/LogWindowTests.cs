@@ -9,7 +9,7 @@ using Xunit;
 
 namespace QuavaRex.Tests
 {
-    // Issue 4: the log windows: Log Visualiser, their keys, map trace and knock histogram, detach, Simulate Log.
+    // The log windows: Log Visualiser, their keys, map trace and knock histogram, detach, Simulate Log.
     public class LogWindowTests
     {
         // a log as log_thread_sub writes it, with a timeout at entry 10 and a short line at 11;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace QuavaRex.Tests
 {
-    // Issue 2: start, open a ROM, show and edit its maps, save or discard, definition errors, tab keys.
+    // Start, open a ROM, show and edit its maps, save or discard, definition errors, tab keys.
     public class MainWindowTests
     {
         [Fact]
