@@ -2,7 +2,7 @@ using System;
 
 namespace QuavaRex
 {
-    // The defaults that Live_Tuner_Load writes back when a setting in HKCU\SOFTWARE\LiveTuna can't be read.
+    // The defaults that Live_Tuner_Load and form4_FormClosed write back when a setting in HKCU\SOFTWARE\LiveTuna can't be read.
     public static class DefaultConfigValues
     {
         public const float WOT_TPS_Threshold = 70.0f;
