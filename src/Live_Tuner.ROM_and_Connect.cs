@@ -269,9 +269,9 @@ namespace QuavaRex
                 }
                 else if (token[0] == ')') { }
                 else if (token[0] == '+') { result = result + doMath(expr.Substring(i + 1)); i = i + expr.Substring(i + 1).Length; }
-                else if (token[0] == '-') { result = result - doMath(expr.Substring(i + 1)); i = i + expr.Substring(i + 1).Length; }
-                else if (token[0] == '*') { result = result * doMath(expr.Substring(i + 1)); i = i + expr.Substring(i + 1).Length; }
-                else if (token[0] == '/') { result = result / doMath(expr.Substring(i + 1)); i = i + expr.Substring(i + 1).Length; }
+                else if (token[0] == '-') { int term_end = i + 1; int parens_count = 0; while ((term_end < expr.Length) && ((parens_count > 0) || ((expr[term_end] != '+') && (expr[term_end] != '-')))) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } term_end++; } result = result - doMath(expr.Substring(i + 1, term_end - i - 1)); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
+                else if (token[0] == '*') { int term_end = i; bool done = false; while (!done) { if (expr[term_end] == '(') { int parens_count = 0; for (; term_end < expr.Length; term_end++) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } if (parens_count == 0) { break; } } done = true; } else if (expr[term_end] == '-') { done = true; term_end--; } else if (expr[term_end] == '+') { done = true; term_end--; } term_end++; if (term_end >= expr.Length) { done = true; } } result = result * doMath(expr.Substring(i + 1, term_end - i - 1)); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
+                else if (token[0] == '/') { int term_end = i; bool done = false; while (!done) { if (expr[term_end] == '(') { int parens_count = 0; for (; term_end < expr.Length; term_end++) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } if (parens_count == 0) { break; } } done = true; } else if ((expr[term_end] == '-') || ((term_end > i) && ((expr[term_end] == '*') || (expr[term_end] == '/')))) { done = true; term_end--; } else if (expr[term_end] == '+') { done = true; term_end--; } term_end++; if (term_end >= expr.Length) { done = true; } } result = result / doMath(expr.Substring(i + 1, term_end - i - 1)); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
                 else { result = Single.Parse(token, System.Globalization.CultureInfo.InvariantCulture); }
                 i = i + token.Length;
             }
@@ -284,17 +284,18 @@ namespace QuavaRex
             String token;
             while (i < expr.Length)
             {
-                while (expr[i] == ' ') { i++; }
+                while ((i < expr.Length) && (expr[i] == ' ')) { i++; }
+                if (i == expr.Length) { break; }
                 token = nextToken(expr.Substring(i));
                 if (token[0] == '(')
                 {
                     int parens_count = 1;
                     int endparam = 0;
-                    for (int j = 1; j < expr.Length; j++)
+                    for (int j = i + 1; j < expr.Length; j++)
                     {
                         if (expr[j] == '(') { parens_count++; }
                         if (expr[j] == ')') { parens_count--; }
-                        if (parens_count == 0) { endparam = j - 1; break; }
+                        if (parens_count == 0) { endparam = j - i - 1; break; }
                     }
                     result = doMath(expr.Substring(i + 1, endparam), x);
                     i = i + expr.Substring(i + 1, endparam).Length;
@@ -303,7 +304,7 @@ namespace QuavaRex
                 else if (token[0] == '+') { result = result + doMath(expr.Substring(i + 1), x); i = i + expr.Substring(i + 1).Length; }
                 else if (token[0] == '-') { int term_end = i + 1; int parens_count = 0; while ((term_end < expr.Length) && ((parens_count > 0) || ((expr[term_end] != '+') && (expr[term_end] != '-')))) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } term_end++; } result = result - doMath(expr.Substring(i + 1, term_end - i - 1), x); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
                 else if (token[0] == '*') { int term_end = i; bool done = false; while (!done) { if (expr[term_end] == '(') { int parens_count = 0; for (; term_end < expr.Length; term_end++) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } if (parens_count == 0) { break; } } done = true; } else if (expr[term_end] == '-') { done = true; term_end--; } else if (expr[term_end] == '+') { done = true; term_end--; } term_end++; if (term_end >= expr.Length) { done = true; } } result = result * doMath(expr.Substring(i + 1, term_end - i - 1), x); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
-                else if (token[0] == '/') { int term_end = i; bool done = false; while (!done) { if (expr[term_end] == '(') { int parens_count = 0; for (; term_end < expr.Length; term_end++) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } if (parens_count == 0) { break; } } done = true; } else if (expr[term_end] == '-') { done = true; term_end--; } else if (expr[term_end] == '+') { done = true; term_end--; } term_end++; if (term_end >= expr.Length) { done = true; } } result = result / doMath(expr.Substring(i + 1, term_end - i - 1), x); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
+                else if (token[0] == '/') { int term_end = i; bool done = false; while (!done) { if (expr[term_end] == '(') { int parens_count = 0; for (; term_end < expr.Length; term_end++) { if (expr[term_end] == '(') { parens_count++; } if (expr[term_end] == ')') { parens_count--; } if (parens_count == 0) { break; } } done = true; } else if ((expr[term_end] == '-') || ((term_end > i) && ((expr[term_end] == '*') || (expr[term_end] == '/')))) { done = true; term_end--; } else if (expr[term_end] == '+') { done = true; term_end--; } term_end++; if (term_end >= expr.Length) { done = true; } } result = result / doMath(expr.Substring(i + 1, term_end - i - 1), x); i = i + expr.Substring(i + 1, term_end - i - 1).Length; }
                 else if (token[0] == 'x') { result = x; }
                 else { result = Single.Parse(token, System.Globalization.CultureInfo.InvariantCulture); }
                 i = i + token.Length;

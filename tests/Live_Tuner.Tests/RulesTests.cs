@@ -27,9 +27,21 @@ namespace QuavaRex.Tests
         [InlineData("x*4+128", 100f, 528f)]
         [InlineData("(x-128)/4", 100f, -7f)]
         [InlineData("x", 7000f, 7000f)]
+        [InlineData("x/2*3", 10f, 15f)]
+        [InlineData("x ", 7000f, 7000f)]
+        [InlineData(" (x-128)/4", 100f, -7f)]
         public void doMath_evaluates_scaling_expressions(string expression, float x, float expected)
         {
             Assert.Equal(expected, (float)Static("doMath", expression, x), 3);
+        }
+
+        [Theory]
+        [InlineData("2*3+4", 10f)]
+        [InlineData("8/2*2", 8f)]
+        [InlineData("1-2+3", 2f)]
+        public void doMath_without_x_keeps_the_order_of_its_operators(string expression, float expected)
+        {
+            Assert.Equal(expected, (float)Static("doMath", expression), 3);
         }
 
         [Theory]
