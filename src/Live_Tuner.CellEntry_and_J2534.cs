@@ -66,6 +66,7 @@ namespace QuavaRex
 
                 set
                 {
+                    if (active_element == _rawValue.Length) { Array.Resize(ref _rawValue, active_element * 2); Array.Resize(ref _Value, active_element * 2); } // the edit history grows as it fills
                     if (storagetype.Equals("int8") || storagetype.Equals("uint8"))
                     {
                         if (value > 255) { value = 255; }
@@ -110,6 +111,7 @@ namespace QuavaRex
 
                 set
                 {
+                    if (active_element == _rawValue.Length) { Array.Resize(ref _rawValue, active_element * 2); Array.Resize(ref _Value, active_element * 2); } // the edit history grows as it fills
                     _rawValue[active_element] = (int)(Math.Round(doMath(frexpr, value)));
 
                     if (storagetype.Equals("int8") || storagetype.Equals("uint8"))

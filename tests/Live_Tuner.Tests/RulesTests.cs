@@ -120,6 +120,14 @@ namespace QuavaRex.Tests
             Harness.Call(cell, "Redo");
             Harness.Call(cell, "Redo");
             Assert.Equal(30f, Harness.Get<float>(cell, "Value"));
+
+            // a cell held on + for a long time: more edits than the first history holds
+            for (int i = 0; i < 300; i++)
+                Put(cell, "Value", (float)(i % 100));
+            Assert.Equal(99f, Harness.Get<float>(cell, "Value"));
+            for (int i = 0; i < 310; i++)
+                Harness.Call(cell, "Undo");
+            Assert.Equal(10f, Harness.Get<float>(cell, "Value"));
         }
 
         [Theory]
