@@ -289,7 +289,7 @@ namespace QuavaRex
                             if (!Key.Equals(Key2))
                             {
                                 uint compare_memory_block_start = uint.Parse(((Hashtable)maps[Key2])["lt-memory-blk"].ToString(), NumberStyles.HexNumber);
-                                if (h_memory_block_end <= compare_memory_block_start && h_memory_block_end + (x_axis_size * y_axis_size * element_size + header_size) >= compare_memory_block_start)
+                                if (h_memory_block_end <= compare_memory_block_start && h_memory_block_end + (x_axis_size * y_axis_size * element_size + header_size) > compare_memory_block_start)
                                 {
                                     throw new ApplicationException("Error: Memory Block for " + Key + " conflicts with " + Key2 + "...");
                                 }

@@ -157,6 +157,8 @@ namespace QuavaRex.Tests
                 ((Hashtable)maps["High Octane Timing Map"])["lt-memory-blk"] = "80a010";
                 e = Assert.Throws<ApplicationException>(() => h.Call("Populate_MapSelector"));
                 Assert.Equal("Error: Memory Block for High Octane Fuel Map conflicts with High Octane Timing Map...", e.Message);
+                ((Hashtable)maps["High Octane Timing Map"])["lt-memory-blk"] = "80a061"; // right after the fuel map's 7 + 90 bytes
+                h.Call("Populate_MapSelector");
                 ((Hashtable)maps["High Octane Timing Map"])["lt-memory-blk"] = "80a100";
 
                 FileStream rom = h.Get<FileStream>("LocalROM");
