@@ -564,7 +564,10 @@ namespace QuavaRex
 
             openLogFileDialog.CheckFileExists = true;
             openLogFileDialog.CheckPathExists = true;
-            openLogFileDialog.ShowDialog();
+            if (openLogFileDialog.ShowDialog() != DialogResult.OK)
+            {
+                return;
+            }
 
             if (number_of_logs > 0)
             {

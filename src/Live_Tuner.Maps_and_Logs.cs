@@ -437,7 +437,7 @@ namespace QuavaRex
                             logs[number_of_logs] = new LogEntry();
                         }
 
-                        if (line_arr[2].Equals("timeout"))
+                        if (line_arr.Length > 2 && line_arr[2].Equals("timeout"))
                         {
                             logs[number_of_logs] = new LogEntry();
                             logs[number_of_logs].et = float.Parse(line_arr[1], CultureInfo.InvariantCulture);
@@ -447,7 +447,10 @@ namespace QuavaRex
                         {
 
                             logs[number_of_logs] = new LogEntry();
-                            logs[number_of_logs].et = float.Parse(line_arr[1], CultureInfo.InvariantCulture);
+                            if (line_arr.Length > 1)
+                            {
+                                logs[number_of_logs].et = float.Parse(line_arr[1], CultureInfo.InvariantCulture);
+                            }
                             logs[number_of_logs].valid = false;
 
                         }
@@ -482,15 +485,15 @@ namespace QuavaRex
                             {
                                 logs[number_of_logs].knock_filter_adc = 0;
                             }
-                            if (line_arr.Length > 24 && !Single.TryParse(line_arr[24], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out logs[number_of_logs].custom_log_1))
+                            if (line_arr.Length > 24 && !Single.TryParse(line_arr[24], NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out logs[number_of_logs].custom_log_1))
                             {
                                 logs[number_of_logs].custom_log_1 = 0;
                             }
-                            if (line_arr.Length > 25 && !Single.TryParse(line_arr[25], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out logs[number_of_logs].custom_log_2))
+                            if (line_arr.Length > 25 && !Single.TryParse(line_arr[25], NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out logs[number_of_logs].custom_log_2))
                             {
                                 logs[number_of_logs].custom_log_2 = 0;
                             }
-                            if (line_arr.Length > 26 && !Single.TryParse(line_arr[26], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out logs[number_of_logs].custom_log_3))
+                            if (line_arr.Length > 26 && !Single.TryParse(line_arr[26], NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out logs[number_of_logs].custom_log_3))
                             {
                                 logs[number_of_logs].custom_log_3 = 0;
                             }

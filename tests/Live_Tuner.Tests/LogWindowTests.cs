@@ -12,7 +12,7 @@ namespace QuavaRex.Tests
     // The log windows: Log Visualiser, their keys, map trace and knock histogram, detach, Simulate Log.
     public class LogWindowTests
     {
-        // a log as log_thread_sub writes it, with a timeout at entry 10 and a short line at 11;
+        // a log as log_thread_sub writes it, with a timeout at entry 10, short lines at 11 and 13 and a signed custom log;
         // tps is 90 from entry 100 to 139 (2 s) and 80 from 20 to 24 (0.2 s, shorter than WOT_Time_Threshold)
         internal static string Write_Log(Harness h, string name, int entries, float rpm_base)
         {
@@ -24,11 +24,13 @@ namespace QuavaRex.Tests
                     lines.Add(i + "," + et + ",timeout");
                 else if (i == 11)
                     lines.Add(i + "," + et + ",50,2000,1.5");
+                else if (i == 13)
+                    lines.Add(i + "," + et);
                 else
                 {
                     float tps = (i >= 100 && i < 140) ? 90 : (i >= 20 && i < 25) ? 80 : 5;
                     int knocksum = (i % 50 == 30) ? 3 : 0;
-                    lines.Add(string.Join(",", new object[] { i, et, 40 + i, rpm_base + i * 20, 1.5f, 12.5f, 10, 5, 2.5f, 60, 12, knocksum, tps, 50, 85, 30, 25, 1.5f, -2, 2.2f, 100, 98, 3, 40, 0, 0, 0 }
+                    lines.Add(string.Join(",", new object[] { i, et, 40 + i, rpm_base + i * 20, 1.5f, 12.5f, 10, 5, 2.5f, 60, 12, knocksum, tps, 50, 85, 30, 25, 1.5f, -2, 2.2f, 100, 98, 3, 40, -1.5f, 0, 0 }
                                                 .Select(v => Convert.ToString(v, CultureInfo.InvariantCulture))));
                 }
             }
@@ -60,7 +62,9 @@ namespace QuavaRex.Tests
                 Assert.False(logs[10].valid);
                 Assert.False(logs[11].valid);
                 Assert.True(logs[12].valid);
+                Assert.False(logs[13].valid);
                 Assert.Equal(1240f, logs[12].rpm);
+                Assert.Equal(-1.5f, logs[12].custom_log_1);
                 Assert.Equal(3u, logs[30].knocksum);
                 LogVis window = h.Get<LogVis>("logVis1");
                 Assert.Same(logs, window.logs);
@@ -69,10 +73,16 @@ namespace QuavaRex.Tests
                 Assert.Equal(new[] { 0, 200, 0 }, View(window));
                 window.Refresh();
 
+                // Cancel opens no log and leaves the tab shown
+                h.Key(Keys.F1);
+                h.Answer(Harness.Reply(DialogResult.Cancel));
+                h.Click("b_Log_Visualiser");
+                Assert.Equal(0, h.Get<TabControl>("tabControl1").SelectedIndex);
+
                 File.WriteAllText(Path.Combine(h.Dir, "notes.csv"), "a,b\nc,d\n");
                 Visualise(h, Path.Combine(h.Dir, "notes.csv"));
                 Assert.Equal(0, h.Get<int>("number_of_logs"));
-                Assert.Equal("Index was outside the bounds of the array.", h.Boxes.Single());
+                Assert.Equal("Input string was not in a correct format.", h.Boxes.Single());
             }
         }
 
