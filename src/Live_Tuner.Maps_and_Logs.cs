@@ -733,6 +733,14 @@ namespace QuavaRex
 
         private void Simulate_Log_Click(object sender, System.EventArgs e)
         {
+            if (Live_Tuner.Simulate_Logging_timer != null)
+            {
+                if (Live_Tuner.Simulate_Logging_timer.Enabled)
+                {
+                    number_of_logs = real_max_number_of_logs; // a replay still running starts again over the whole log
+                }
+                Live_Tuner.Simulate_Logging_timer.Dispose(); // one replay at a time
+            }
             real_max_number_of_logs = number_of_logs;
             number_of_logs = 0;
             logVis1.newlog = true;

@@ -180,6 +180,9 @@ namespace QuavaRex.Tests
                 Visualise(h, Write_Log(h, "drive.csv", 200, 1000));
                 LogVis window = h.Get<LogVis>("logVis1");
                 h.Click("Simulate_Log");
+                Timer first = h.Get<Timer>("Simulate_Logging_timer");
+                h.Click("Simulate_Log");
+                Assert.False(first.Enabled);
                 Assert.True(Harness.Pump_Until(() => window.number_of_logs >= 50));
                 Harness.Pump(100);
                 Assert.Equal(window.number_of_logs % 5, 0);
