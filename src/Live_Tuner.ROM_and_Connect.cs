@@ -194,17 +194,24 @@ namespace QuavaRex
             // DISCONNECT
             else if (b_Connect.Text.Equals("Disconnect"))
             {
-                b_Connect.Text = "Connect and Live Tune";
-                byte[] data = new byte[] { 0x00 };
-                lock (ECU_Communications) // protect the ecu communications so the transactions cannot be split....
+                try
                 {
-                    Write_Activity_Log_Entry("80501A: " + BitConverter.ToString(data));
-                    if (_j2534.Write_and_Verify(0x80501A, data, 1) != 0) { throw new System.ApplicationException("Error: Retry rewrite exceeded for 0x80501A\nECU Memory inconsistant!!\nYou should immediatley stop tuning and power off the car to clear Live Tuning state"); }
+                    byte[] data = new byte[] { 0x00 };
+                    lock (ECU_Communications) // protect the ecu communications so the transactions cannot be split....
+                    {
+                        Write_Activity_Log_Entry("80501A: " + BitConverter.ToString(data));
+                        if (_j2534.Write_and_Verify(0x80501A, data, 1) != 0) { throw new System.ApplicationException("Error: Retry rewrite exceeded for 0x80501A\nECU Memory inconsistant!!\nYou should immediatley stop tuning and power off the car to clear Live Tuning state"); }
+                    }
+                    b_Connect.Text = "Connect and Live Tune";
+                    b_RAM_ROM_Compare.Enabled = false;
+                    b_Open_ROM_File.Enabled = true;
+                    live_tuner_connected = false;
+                    b_Erase_Code.Enabled = true;
                 }
-                b_RAM_ROM_Compare.Enabled = false;
-                b_Open_ROM_File.Enabled = true;
-                live_tuner_connected = false;
-                b_Erase_Code.Enabled = true;
+                catch (System.Exception err)
+                {
+                    MessageBox.Show("Disconnect error: " + err.Message);
+                }
             }
         }
 

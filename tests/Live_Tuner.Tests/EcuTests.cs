@@ -57,6 +57,14 @@ namespace QuavaRex.Tests
                 Assert.Equal(h.Rom_Bytes(0x63000, 2), ecu.ISO15765_Mode23_Fetch(0x80A300, 2));
                 Assert.Equal(new byte[] { 0, 0x80, 0xA0, 0, 0, 0x80, 0xA1, 0, 0, 0x80, 0xA2, 0 }, ecu.ISO15765_Mode23_Fetch(0x805200, 12));
 
+                // a Disconnect that the ECU doesn't take says so and stays connected
+                Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", "off");
+                h.Click("b_Connect");
+                Assert.StartsWith("Disconnect error: Error: Retry rewrite exceeded for 0x80501A", h.Boxes.Single());
+                Assert.Equal("Disconnect", h.Get<Button>("b_Connect").Text);
+                Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", null);
+                h.Boxes.Clear();
+
                 h.Click("b_Connect");
                 Assert.Equal("Connect and Live Tune", h.Get<Button>("b_Connect").Text);
                 Assert.Equal(0, ecu.ISO15765_Mode23_Fetch(0x80501A, 1)[0]);
