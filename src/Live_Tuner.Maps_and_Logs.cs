@@ -545,6 +545,10 @@ namespace QuavaRex
         {
 
             Hashtable h = (Hashtable)maps[MapSelector.Text];
+            if (h == null) // the separator line, or no map chosen
+            {
+                return;
+            }
 
             uint memory_block = 0;
             if (h["lt-memory-blk"] == null)

@@ -229,6 +229,8 @@ namespace QuavaRex.Tests
             {
                 h.Open_Rom();
                 h.Click("b_RAM_Map");
+                h.Get<ComboBox>("MapSelector").SelectedItem = "---------------------- 'ALL' MAPS BELOW ----------------------";
+                h.Click("b_RAM_Map");
                 Assert.Empty(h.Boxes);
             }
         }
