@@ -183,7 +183,12 @@ namespace QuavaRex.Tests
                 Assert.Equal(5.5f, h.Get<float>("current_y_axis_percentage"), 3);
                 Assert.Equal(13.007f, h.Get<float>("current_map_ecu_value"), 2);
                 h.Grid.Refresh();
-                h.Click("b_Logging");
+
+                // Ctrl+D held: its auto-repeat stops logging once and doesn't start it again
+                h.Key_Down(Keys.Control | Keys.ControlKey);
+                h.Key_Down(Keys.Control | Keys.D);
+                h.Key_Down(Keys.Control | Keys.D);
+                Assert.Equal("Start Logging", h.Get<Button>("b_Logging").Text);
                 Assert.False(h.Get<bool>("live_map_tracing"));
             }
         }

@@ -142,7 +142,8 @@ namespace QuavaRex.Tests
             }
         }
         public void Click(string button) { Call(button + "_Click", Get<object>(button), EventArgs.Empty); }
-        public void Key(Keys key) { Call("Live_Tuner_KeyDown", Form, new KeyEventArgs(key)); }
+        public void Key(Keys key) { Key_Down(key); Call("Live_Tuner_KeyUp", Form, new KeyEventArgs(key)); }
+        public void Key_Down(Keys key) { Call("Live_Tuner_KeyDown", Form, new KeyEventArgs(key)); }
         public DataGridView Grid { get { return Get<DataGridView>("dataGridView1"); } }
         public void Grid_Key(char key) { Call("dataGridView1_KeyPress", Grid, new KeyPressEventArgs(key)); }
         public void Grid_Ctrl(Keys key) { Call("dataGridView1_KeyUp", Grid, new KeyEventArgs(Keys.Control | key)); }
