@@ -437,10 +437,11 @@ namespace QuavaRex
                     lock (ECU_Communications)
                     {
 
-                        // Bucket for CDL message
-                        byte[] sub_Data = new byte[4096];
-                        bool[] valid_elements = new bool[4096];
-                        uint[] element_addresses = new uint[4096];
+                        // Bucket for CDL message: two bytes a cell at most, and one more that is never valid, so that the last run ends
+                        int sub_Data_size = (2 * dataGridView1.Columns.Count * dataGridView1.Rows.Count) + 1;
+                        byte[] sub_Data = new byte[sub_Data_size];
+                        bool[] valid_elements = new bool[sub_Data_size];
+                        uint[] element_addresses = new uint[sub_Data_size];
 
                         #region Build sub_Data (for the subroutine)
                         for (int x = 0; x < dataGridView1.Columns.Count; x++)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
@@ -97,6 +98,30 @@ namespace QuavaRex.Tests
                 Environment.SetEnvironmentVariable("OP20_ECU_IGNITION", "off");
                 h.Grid_Key('+');
                 Assert.StartsWith("Cell KeyPress Error: Error: Retry rewrite exceeded for 0x80A300", h.Boxes.Single());
+            }
+
+            // a 16-bit map of 46 x 46 cells, more than 2048: its last cell too
+            using (Harness h = new Harness())
+            {
+                h.Open_Rom();
+                Hashtable fuel = (Hashtable)h.Get<Hashtable>("maps")["High Octane Fuel Map"];
+                fuel["scaling"] = "RevLimit";
+                fuel["x-axis-elements-configured"] = fuel["y-axis-elements-configured"] = "46";
+                fuel["lt-memory-blk"] = "80b000";
+                FileStream rom = h.Get<FileStream>("LocalROM");
+                foreach (long address in new long[] { 0x60000 - 2, 0x60100 - 2 })
+                {
+                    rom.Seek(address, SeekOrigin.Begin);
+                    rom.Write(new byte[] { 0, 46 }, 0, 2);
+                }
+                rom.Seek(0x60200 + 2 * 2115, SeekOrigin.Begin);
+                rom.Write(new byte[] { 0x1B, 0x58 }, 0, 2);
+                h.Click("b_Connect");
+                h.Get<ComboBox>("MapSelector").SelectedItem = "High Octane Fuel Map";
+                h.Select(45, 45);
+                h.Grid_Key('+');
+                Assert.Empty(h.Boxes);
+                Assert.Equal(new byte[] { 0x1B, 0x8A }, ecu.ISO15765_Mode23_Fetch(0x80B000 + 10 + 2 * 2115, 2));
             }
         }
 
