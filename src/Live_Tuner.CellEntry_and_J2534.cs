@@ -257,13 +257,20 @@ namespace QuavaRex
             {
                 IntPtr buf = Marshal.AllocHGlobal(1024);
 
-                if (PassThruIoctl(0, TX_IOCTL_GET_DEVICE_INSTANCES, IntPtr.Zero, buf) == 0)
+                try
                 {
-                    return Marshal.PtrToStringAuto(buf);
+                    if (PassThruIoctl(0, TX_IOCTL_GET_DEVICE_INSTANCES, IntPtr.Zero, buf) == 0)
+                    {
+                        return Marshal.PtrToStringAuto(buf);
+                    }
+                    else
+                    {
+                        return "";
+                    }
                 }
-                else
+                finally
                 {
-                    return "";
+                    Marshal.FreeHGlobal(buf);
                 }
             }
 
@@ -296,12 +303,13 @@ namespace QuavaRex
                     Marshal.WriteByte(pMsgs, 24 + i, Data[i]);
                 }
 
-                if (PassThruWriteMsgs(GlobalChannelID, pMsgs, out NumMsgs, 0) != 0)
+                int result = PassThruWriteMsgs(GlobalChannelID, pMsgs, out NumMsgs, 0);
+                Marshal.FreeHGlobal(pMsgs);
+
+                if (result != 0)
                 {
                     throw new System.ApplicationException("Error: PassThruWriteMsgs - " + J2534_Error());
                 }
-
-                Marshal.FreeHGlobal(pMsgs);
 
                 return 0;
             }
@@ -356,6 +364,8 @@ namespace QuavaRex
                     Marshal.WriteInt32(WritePtr, 4, configPtr.ToInt32());
 
                     PassThruIoctl(GlobalChannelID, SET_CONFIG, WritePtr, IntPtr.Zero);
+                    Marshal.FreeHGlobal(WritePtr);
+                    Marshal.FreeHGlobal(configPtr);
 
                     IntPtr pMask = Marshal.AllocHGlobal(28);
                     Marshal.WriteInt32(pMask, 0, ISO15765);
@@ -572,6 +582,7 @@ namespace QuavaRex
                             }
                             else
                             {
+                                Marshal.FreeHGlobal(pMsgs);
                                 throw new System.ApplicationException("Error: Mode3D - PassThruReadMsgs = " + J2534_Error());
                             }
                         }
@@ -708,13 +719,13 @@ namespace QuavaRex
                         continue;
                     }
 
-                    total_retry_count += (uint)err_count;
-
                     if ((offset >= length) || (bad_frame == true))
                     {
                         break;
                     }
                 }
+
+                total_retry_count += (uint)err_count;
 
                 if (err_count >= 5)
                 {

@@ -292,6 +292,7 @@ namespace QuavaRex
                 else
                     e.Graphics.DrawString(cell.formattedValue, e.CellStyle.Font, new SolidBrush(dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor), r1, formatter);
             }
+            formatter.Dispose(); gridBrush.Dispose(); colorbackBrush.Dispose(); gridLinePen.Dispose();
             e.CellStyle.ForeColor = Color.White;
             e.Handled = true;
         }
@@ -327,6 +328,7 @@ namespace QuavaRex
 
             if (e.Value != null)
                 e.Graphics.DrawString(e.Value.ToString(), e.CellStyle.Font, new SolidBrush(dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor), r1, formatter);
+            formatter.Dispose(); gridBrush.Dispose(); colorbackBrush.Dispose(); gridLinePen.Dispose();
             e.CellStyle.ForeColor = Color.White;
             e.Handled = true;
         }
@@ -365,6 +367,7 @@ namespace QuavaRex
                 r1 = new Rectangle(e.CellBounds.X, e.CellBounds.Y - 1, e.CellBounds.Width - 1, e.CellBounds.Height);
                 e.Graphics.DrawString(e.Value.ToString(), e.CellStyle.Font, new SolidBrush(dataGridView1.ColumnHeadersDefaultCellStyle.ForeColor), r1, formatter);
             }
+            formatter.Dispose(); gridBrush.Dispose(); colorbackBrush.Dispose(); gridLinePen.Dispose();
             e.CellStyle.ForeColor = Color.White;
             e.Handled = true;
         }

@@ -195,7 +195,7 @@ namespace QuavaRex
 						}
 						catch(Exception ex)
 						{
-							MessageBox.Show("Error", "Serial failure: " + ex.Message, MessageBoxButtons.OK, MessageBoxIcon.Error);
+							MessageBox.Show("Serial failure: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 							Write_Debug_Log_Entry(Environment.NewLine + "Serial failure: " + ex.Message);
 						}
 					}
@@ -242,6 +242,11 @@ namespace QuavaRex
 
 				if(log_thread != null)
 					log_thread.Abort();
+
+				if(mySerialPort != null && mySerialPort.IsOpen)
+				{
+					mySerialPort.Close();
+				}
 
 				_j2534.Disconnect();
 			}

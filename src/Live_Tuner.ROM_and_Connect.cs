@@ -22,6 +22,7 @@ namespace QuavaRex
                 openROMFileDialog.Filter = "ROMFiles|*.hex;*.bin";
                 RegistryKey key = Registry.CurrentUser.CreateSubKey("SOFTWARE\\LiveTuna");
                 Object val = key.GetValue("Last ROM");
+                key.Close();
                 if (val != null)
                 {
                     int idx = val.ToString().LastIndexOf(Path.DirectorySeparatorChar);
@@ -77,10 +78,10 @@ namespace QuavaRex
                 try
                 {
                     byte[] local = LocalROM_Query(0x0BFF10, 4);
-                    Write_Debug_Log_Entry(System.Environment.NewLine + ".. local rom checksum: " + local.ToString());
+                    Write_Debug_Log_Entry(System.Environment.NewLine + ".. local rom checksum: " + BitConverter.ToString(local));
                     byte[] ecu;
                     lock (ECU_Communications) { ecu = _j2534.ISO15765_Mode23_Query(0x0BFF10, 4); }
-                    Write_Debug_Log_Entry(System.Environment.NewLine + ".. ECU checksum: " + (ecu == null ? "none" : ecu.ToString()));
+                    Write_Debug_Log_Entry(System.Environment.NewLine + ".. ECU checksum: " + (ecu == null ? "none" : BitConverter.ToString(ecu)));
                     if (ecu == null) { throw new System.ApplicationException("Error: Couldn't retrieve the ECU Checksum\nPlease try again with the OP20 actually connected to the vehicle..."); }
                     for (int i = 0; i < 4; i++) { if (local[i] != ecu[i]) { throw new System.ApplicationException("Error: ECU Checksum doesn't match ROM checksum\nPlease try again with the actual ROM file you last flashed..."); } }
                     lock (ECU_Communications) { Current_Alt_Map = _j2534.ISO15765_Mode23_Query(0x808950, 1)[0]; }

@@ -248,6 +248,7 @@ namespace QuavaRex
 				try {
 					Dont_Show_Help = bool.Parse(reg_key.GetValue ("Dont_Show_Help").ToString());
 				} catch (Exception ) {}
+				reg_key.Close();
 				
 				if (!Dont_Show_Help) {
 					form_Help help = new form_Help();
