@@ -473,11 +473,10 @@ namespace QuavaRex
 		{
 			if (isKeyReleased)
 			{
-				isKeyReleased = (e.KeyCode == Keys.ShiftKey) || (e.KeyCode == Keys.Menu); // held until Live_Tuner_KeyUp, so a key's auto-repeat acts once; Shift or Alt alone leaves the next key free
+				isKeyReleased = (e.KeyCode == Keys.ControlKey) || (e.KeyCode == Keys.ShiftKey) || (e.KeyCode == Keys.Menu); // held until Live_Tuner_KeyUp, so a key's auto-repeat acts once; Ctrl, Shift or Alt alone leaves the next key free
 				if (e.Control)
 				{
 					ControlDown = true;
-					isKeyReleased = (e.KeyCode == Keys.ControlKey); // and so does Ctrl
 				}
 				else if (!e.Control)
 				{
