@@ -892,6 +892,7 @@ namespace QuavaRex
 
             if (!e.Cancel)
             {
+                Application.RemoveMessageFilter(this);
                 if (refresh_graphs_timer != null)
                 {
                     refresh_graphs_timer.Stop();

@@ -10,7 +10,7 @@ using ZedGraph;
 
 namespace QuavaRex
 {
-	public partial class Live_Tuner : Form
+	public partial class Live_Tuner : Form, IMessageFilter
 	{
 		private void Start_Stop_Logging()
 		{
@@ -694,6 +694,13 @@ namespace QuavaRex
 		{
 			this.isKeyReleased = true;
 			
+		}
+
+		public bool PreFilterMessage(ref Message m)
+		{
+			if (m.Msg == 0x0101) // WM_KEYUP anywhere in the program: a window or dialog that a key opens takes that key's release, and Mono raises no Deactivate for it
+				this.isKeyReleased = true;
+			return false;
 		}
 
 		private void toolStripSplitButton1_ButtonClick(object sender, EventArgs e)

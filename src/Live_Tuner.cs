@@ -28,6 +28,7 @@ namespace QuavaRex
 		public Live_Tuner()
 		{
 			InitializeComponent();
+			Application.AddMessageFilter(this);
 		}
 		
 		public static void Write_Debug_Log_Entry(string entry)

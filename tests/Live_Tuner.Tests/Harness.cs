@@ -144,6 +144,13 @@ namespace QuavaRex.Tests
         public void Click(string button) { Call(button + "_Click", Get<object>(button), EventArgs.Empty); }
         public void Key(Keys key) { Key_Down(key); Call("Live_Tuner_KeyUp", Form, new KeyEventArgs(key)); }
         public void Key_Down(Keys key) { Call("Live_Tuner_KeyDown", Form, new KeyEventArgs(key)); }
+        // a key's release as X hands it to another window, e.g. a dialog that the key opened: through the message queue
+        public static void Key_Up(Form window, Keys key)
+        {
+            MethodInfo post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethods(All).First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
+            post.Invoke(null, new object[] { window.Handle, Enum.ToObject(post.GetParameters()[1].ParameterType, 0x0101), (IntPtr)(int)key, IntPtr.Zero });
+            Application.DoEvents();
+        }
         public DataGridView Grid { get { return Get<DataGridView>("dataGridView1"); } }
         public void Grid_Key(char key) { Call("dataGridView1_KeyPress", Grid, new KeyPressEventArgs(key)); }
         public void Grid_Ctrl(Keys key) { Call("dataGridView1_KeyUp", Grid, new KeyEventArgs(Keys.Control | key)); }

@@ -229,6 +229,12 @@ namespace QuavaRex.Tests
                 Assert.Equal(1, tabs.SelectedIndex);
                 h.Key(Keys.F1);
                 Assert.Equal(0, tabs.SelectedIndex);
+
+                // a key that opens a dialog: the dialog takes its release, and the next key acts on its first press
+                h.Answer(f => { Harness.Key_Up(f, Keys.L); f.DialogResult = DialogResult.Cancel; });
+                h.Key_Down(Keys.L);
+                h.Key(Keys.F2);
+                Assert.Equal(1, tabs.SelectedIndex);
                 h.Key(Keys.Escape);
                 Assert.False(h.Form.Visible);
             }
